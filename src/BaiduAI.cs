@@ -37,8 +37,8 @@ namespace rennetec
         private string clientSecret = "YOUR_SECRET_KEY";
 
         /// <summary>
-        /// The parameters shadow the fields of the same name. Returns "success" or the exception
-        /// text.
+        /// The parameters shadow the fields of the same name. Returns "success" once the file is
+        /// written, "fail" when the service answers with an error code, or the exception text.
         /// </summary>
         public string Tts(string Text, string mp3Path, string lan, string per, string spd, string pit, string vol)
         {
@@ -58,8 +58,8 @@ namespace rennetec
                 if (result.ErrorCode == 0)
                 {
                     File.WriteAllBytes(mp3Path, result.Data);
+                    text = "success";
                 }
-                text = "success";
             }
             catch (Exception ex)
             {
@@ -106,8 +106,8 @@ namespace rennetec
                 request = (HttpWebRequest)WebRequest.Create("http://api.xfyun.cn/v1/service/v1/tts");
                 request.Method = "POST";
                 //写入header.
-                string curTime = "TimestampSince1970";
-                string checkSum1 = "";
+                string curTime = XunFeiApi.TimestampSince1970;
+                string checkSum1 = XunFeiApi.GetMD5(APIKey + curTime + paramBase64Str, false, false);
                 request.Headers.Add("X-Param", paramBase64Str);
                 request.Headers.Add("X-CurTime", curTime);
                 request.Headers.Add("X-Appid", APPID);
