@@ -116,7 +116,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def route(self):
         url = urlsplit(self.path)
-        host = self.tunnel_host or url.hostname or self.headers.get('Host', '').split(':')[0]
+        host = self.tunnel_host or url.hostname
         length = int(self.headers.get('Content-Length') or 0)
         body = self.rfile.read(length).decode('utf-8') if length else ''
         params = {k: v[0] for k, v in parse_qs(url.query).items()}
