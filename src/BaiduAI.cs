@@ -29,7 +29,7 @@ namespace rennetec
         string cuid = "";
         /// <summary>
         /// Placeholders {0} to {8} take tex, lan, per, ctp, cuid, tok, spd, pit, vol in that order,
-        /// which GetBaiduUri must follow. Values are inserted verbatim.
+        /// which GetBaiduUri must follow. tex is URL-encoded; the other values are inserted verbatim.
         /// </summary>
         const string rest = "tex={0}&lan={1}&per={2}&ctp={3}&cuid={4}&tok={5}&spd={6}&pit={7}&vol={8}";
         public string TOKEN = "YOUR_ACCESS_TOKEN";
@@ -80,6 +80,7 @@ namespace rennetec
             request.Method = "POST";
             response = (HttpWebResponse)request.GetResponse();
             ret = new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
+            response.Close();
             ret = GetJsonValue(ret, "access_token");
             return ret;
         }
@@ -118,8 +119,8 @@ namespace rennetec
                 //写入body.
                 using (Stream writer = request.GetRequestStream())
                 {
-                    // The text goes into the body unencoded after "text=".
-                    byte[] data = UTF8Encoding.UTF8.GetBytes("text=" + strText);
+                    // The text goes into the body URL-encoded after "text=".
+                    byte[] data = UTF8Encoding.UTF8.GetBytes("text=" + WebUtility.UrlEncode(strText));
                     writer.Write(data, 0, data.Length);
                 }
                 //获得响应流.
@@ -136,10 +137,11 @@ namespace rennetec
                 {
                     //合成音频
                     BinaryReader br = new BinaryReader(stream);
-                    // An unknown length arrives as -1, which makes ReadBytes throw, so the catch
-                    // returns the exception text.
+                    // An unknown length arrives as -1, and then the stream is read to its end.
                     int length = Convert.ToInt32(response.ContentLength);
-                    byte[] buf = br.ReadBytes(length);
+                    MemoryStream all = new MemoryStream();
+                    if (length < 0) stream.CopyTo(all);
+                    byte[] buf = length < 0 ? all.ToArray() : br.ReadBytes(length);
 
                     using (FileStream fs = new FileStream(strPath, FileMode.Create))
                     {
@@ -158,6 +160,10 @@ namespace rennetec
             {
                 ret = ex.ToString();
             }
+            finally
+            {
+                if (response != null) response.Close();
+            }
             return ret;
         }
         /// <summary>
@@ -165,7 +171,7 @@ namespace rennetec
         /// </summary>
         public string GetBaiduUri(string tex)
         {
-            return "http://tsn.baidu.com/text2audio?" + string.Format(rest, tex, lan, per, ctp, cuid, tok, spd, pit, vol);
+            return "http://tsn.baidu.com/text2audio?" + string.Format(rest, WebUtility.UrlEncode(tex), lan, per, ctp, cuid, tok, spd, pit, vol);
         }
 
         /// <summary>
@@ -207,6 +213,11 @@ namespace rennetec
             catch (Exception)
             {
                 return string.Empty;
+            }
+            finally
+            {
+                if (sr != null) sr.Close();
+                if (response != null) response.Close();
             }
         }
         /// <summary>

@@ -52,7 +52,7 @@ namespace rennetec
                 FileStream sourceStream = null;
                 for (int fileCounter = 0; fileCounter < files.Count; fileCounter++)
                 {
-                    sourceStream = new FileStream(files[fileCounter], FileMode.Open);
+                    sourceStream = new FileStream(files[fileCounter], FileMode.Open, FileAccess.Read);
                     while ((readLength = sourceStream.Read(buffer, 0, buffer.Length)) > 0)
                         targetStream.Write(buffer, 0, readLength);
                     sourceStream.Close();

@@ -10,10 +10,9 @@ namespace rennetec
     class XunFeiApi
     {
         /// <summary>
-        /// Computed once, when the class is first used, so every request in this process sends the
-        /// same X-CurTime value rather than the time of the call.
+        /// Computed at each read, so every request sends the time of the call as X-CurTime.
         /// </summary>
-        public static string TimestampSince1970 = Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+        public static string TimestampSince1970 { get { return Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString(); } }
         private HttpWebRequest request;
         private HttpWebResponse response;
         public XunFeiApi()
@@ -32,10 +31,11 @@ namespace rennetec
                 // The checksum is MD5 over APIKey, then timestamp, then the Base64 parameter
                 // string. X-CurTime and X-Param must carry exactly these same strings, or the
                 // signature will not match.
-                string checkSumInput = APIKey + TimestampSince1970 + base64Param;
+                string curTime = TimestampSince1970;
+                string checkSumInput = APIKey + curTime + base64Param;
                 string checkSum = GetMD5(checkSumInput, false, false);
                 request.Headers.Add("X-Param", base64Param);
-                request.Headers.Add("X-CurTime", TimestampSince1970);
+                request.Headers.Add("X-CurTime", curTime);
                 request.Headers.Add("X-Appid", APPID);
                 request.Headers.Add("X-CheckSum", checkSum);
                 request.Headers.Add("X-Real-Ip", "127.0.0.1");
@@ -43,7 +43,7 @@ namespace rennetec
                 request.ContentType = "application/x-www-form-urlencoded";
                 using (Stream requestStream = request.GetRequestStream())
                 {
-                    byte[] postBytes = Encoding.UTF8.GetBytes(string.Format("text={0}", strText));
+                    byte[] postBytes = Encoding.UTF8.GetBytes(string.Format("text={0}", WebUtility.UrlEncode(strText)));
                     requestStream.Write(postBytes, 0, postBytes.Length);
                 }
 
@@ -59,8 +59,11 @@ namespace rennetec
                 {
                     //读WAV文件
                     BinaryReader reader = new BinaryReader(stream);
+                    // A reply sent without a length reports -1 and is read to its end.
                     Int32 length = Convert.ToInt32(response.ContentLength);
-                    Byte[] mp3Bytes = reader.ReadBytes(length);
+                    MemoryStream all = new MemoryStream();
+                    if (length < 0) stream.CopyTo(all);
+                    Byte[] mp3Bytes = length < 0 ? all.ToArray() : reader.ReadBytes(length);
                     // FileMode.Create replaces any existing file at strPath.
                     using (FileStream fs = new FileStream(strPath, FileMode.Create))
                     {
@@ -80,6 +83,10 @@ namespace rennetec
                 // Errors come back as text rather than being thrown. Callers can detect success
                 // only by comparing the result to "success".
                 returnValue = ex.ToString();
+            }
+            finally
+            {
+                if (response != null) response.Close();
             }
             return returnValue;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Threading;
 using Xunit;
 
 namespace rennetec.Tests
@@ -74,6 +75,10 @@ namespace rennetec.Tests
                 Assert.Contains("10105", post("wrong", XunFeiAppId, "你好", refused));
                 Assert.False(File.Exists(refused));
             }
+            // X-CurTime is the time of each request, not of the first one.
+            string first = XunFeiApi.TimestampSince1970;
+            Thread.Sleep(1100);
+            Assert.NotEqual(first, XunFeiApi.TimestampSince1970);
         }
     }
 }
