@@ -108,11 +108,11 @@ namespace rennetec
                 request.Method = "POST";
                 //写入header.
                 string curTime = XunFeiApi.TimestampSince1970;
-                string checkSum1 = XunFeiApi.GetMD5(APIKey + curTime + paramBase64Str, false, false);
+                string checkSum = XunFeiApi.GetMD5(APIKey + curTime + paramBase64Str, false, false);
                 request.Headers.Add("X-Param", paramBase64Str);
                 request.Headers.Add("X-CurTime", curTime);
                 request.Headers.Add("X-Appid", APPID);
-                request.Headers.Add("X-CheckSum", checkSum1);
+                request.Headers.Add("X-CheckSum", checkSum);
                 request.Headers.Add("X-Real-Ip", "127.0.0.1");
                 request.Headers.Add("charset", "utf-8");
                 request.ContentType = "application/x-www-form-urlencoded";
