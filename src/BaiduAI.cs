@@ -42,7 +42,7 @@ namespace rennetec
         /// </summary>
         public string Tts(string Text, string mp3Path, string lan, string per, string spd, string pit, string vol)
         {
-            string text = "fail";
+            string ret = "fail";
             try
             {
                 var options = new Dictionary<string, object>();
@@ -58,14 +58,14 @@ namespace rennetec
                 if (result.ErrorCode == 0)
                 {
                     File.WriteAllBytes(mp3Path, result.Data);
-                    text = "success";
+                    ret = "success";
                 }
             }
             catch (Exception ex)
             {
-                text = ex.ToString();
+                ret = ex.ToString();
             }
-            return text;
+            return ret;
         }
         /// <summary>
         /// Exceptions are not caught here and reach the caller. Returns an empty string when the
